@@ -398,11 +398,13 @@ namespace ZenveRa
             {
                 // A response is attached when the server answered with an error status. When none
                 // is attached, the connection itself failed.
-                var errResp = wex.Response as HttpWebResponse;
-                if (errResp != null)
-                    Log($"[!] Lỗi máy chủ HTTP {(int)errResp.StatusCode}: {errResp.StatusDescription}", Color.FromArgb(248, 113, 113));
-                else
-                    Log("[X] Không thể kết nối: " + wex.Message, Color.FromArgb(248, 113, 113));
+                using (var errResp = wex.Response as HttpWebResponse)
+                {
+                    if (errResp != null)
+                        Log($"[!] Lỗi máy chủ HTTP {(int)errResp.StatusCode}: {errResp.StatusDescription}", Color.FromArgb(248, 113, 113));
+                    else
+                        Log("[X] Không thể kết nối: " + wex.Message, Color.FromArgb(248, 113, 113));
+                }
             }
             catch (Exception ex)
             {
@@ -442,8 +444,8 @@ namespace ZenveRa
                 if (chkCursor.Checked && ConfigureCursor(baseUrl, key, model)) count++;
                 if (chkAntigravity.Checked && ConfigureAntigravity(baseUrl, key, model)) count++;
                 if (chkClaude.Checked && ConfigureClaude(baseUrl, key)) count++;
-                // Cline and then Roo Code both edit the same VS Code settings.json. The Roo backup
-                // is taken after Cline has written its keys.
+                // Cline and then Roo Code both edit the same VS Code settings.json. When Cline ran,
+                // its backup already holds the original, so Roo Code takes none.
                 if (chkCline.Checked && ConfigureVSCodeCline(baseUrl, key, model)) count++;
                 if (chkRooCode.Checked && ConfigureVSCodeRoo(baseUrl, key, model)) count++;
                 if (chkOpenCode.Checked && ConfigureOpenCode(baseUrl, key, model)) count++;
@@ -634,7 +636,7 @@ namespace ZenveRa
 
             try
             {
-                BackupFile(settingsPath);
+                if (!chkCline.Checked) BackupFile(settingsPath);
                 string json = File.Exists(settingsPath) ? File.ReadAllText(settingsPath) : "{}";
 
                 json = UpsertJsonField(json, "roo-cline.apiProvider", "openai-native");
@@ -884,7 +886,10 @@ stream: true
                         restored++;
                         Log("[↺] Đã khôi phục: " + path, Color.FromArgb(148, 163, 184));
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Log("[!] Khôi phục thất bại: " + path + " - " + ex.Message, Color.FromArgb(248, 113, 113));
+                    }
                 }
             }
             MessageBox.Show($"Đã khôi phục {restored} file cài đặt từ bản sao lưu .bak!", "Khôi Phục Thành Công", MessageBoxButtons.OK, MessageBoxIcon.Information);

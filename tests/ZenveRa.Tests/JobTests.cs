@@ -101,8 +101,12 @@ namespace ZenveRa.Tests
             string cursor = Path.Combine(Window.AppData, "Cursor", "User", "settings.json");
             string aider = Path.Combine(Window.Home, ".aider.conf.yml");
             string opencode = Path.Combine(Window.Home, ".opencode", "config.json");
+            // Cline and Roo Code (both checked) write the same VS Code settings.json.
+            string vscode = Path.Combine(Window.AppData, "Code", "User", "settings.json");
             Directory.CreateDirectory(Path.GetDirectoryName(cursor));
+            Directory.CreateDirectory(Path.GetDirectoryName(vscode));
             File.WriteAllText(cursor, "{ \"cursor.general.openaiApiKey\": \"sk-old\" }");
+            File.WriteAllText(vscode, "{ \"editor.fontSize\": 14 }");
             File.WriteAllText(aider, "model: old\n");
 
             using (var form = Window.Open())
@@ -119,6 +123,7 @@ namespace ZenveRa.Tests
             Assert.Equal("{ \"cursor.general.openaiApiKey\": \"sk-old\" }", File.ReadAllText(cursor));
             Assert.Equal("model: old\n", File.ReadAllText(aider));
             Assert.Equal("legacy", File.ReadAllText(opencode));
+            Assert.Equal("{ \"editor.fontSize\": 14 }", File.ReadAllText(vscode));
             Assert.False(File.Exists(cursor + ".renvetix.bak"));
             Assert.False(File.Exists(aider + ".renvetix.bak"));
             Assert.False(File.Exists(opencode + ".valvator.bak"));
