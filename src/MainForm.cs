@@ -511,15 +511,14 @@ namespace ZenveRa
                 string agyConfigPath = Path.Combine(agyDir, "config.json");
                 BackupFile(agyConfigPath);
 
-                // The leading '-' is removed by TrimStart, so the file starts with '{'. The
-                // doubled braces are literal braces in the interpolated string. The whole file is
-                // replaced, not merged.
-                string configContent = $@"-{{
+                // The doubled braces are literal braces in the interpolated string. The whole file
+                // is replaced, not merged.
+                string configContent = $@"{{
   ""api_key"": ""{apiKey}"",
   ""base_url"": ""{baseUrl}"",
   ""model"": ""{model}"",
   ""provider"": ""renvetix""
-}}".TrimStart('-');
+}}";
                 File.WriteAllText(agyConfigPath, configContent, Encoding.UTF8);
 
                 Environment.SetEnvironmentVariable("ANTIGRAVITY_API_KEY", apiKey, EnvironmentVariableTarget.User);
@@ -547,14 +546,14 @@ namespace ZenveRa
 
                 string anthropicBaseUrl = baseUrl.EndsWith("/v1") ? baseUrl.Substring(0, baseUrl.Length - 3) : baseUrl;
                 
-                string configContent = $@"-{{
+                string configContent = $@"{{
   ""env"": {{
     ""ANTHROPIC_BASE_URL"": ""{anthropicBaseUrl}"",
     ""ANTHROPIC_API_KEY"": ""{apiKey}"",
     ""OPENAI_BASE_URL"": ""{baseUrl}"",
     ""OPENAI_API_KEY"": ""{apiKey}""
   }}
-}}".TrimStart('-');
+}}";
                 File.WriteAllText(claudePath, configContent, Encoding.UTF8);
 
                 // Windows Environment variables for Claude Code
@@ -580,12 +579,12 @@ namespace ZenveRa
                 string configPath = Path.Combine(opencodeDir, "config.json");
                 BackupFile(configPath);
 
-                string configContent = $@"-{{
+                string configContent = $@"{{
   ""model"": ""{model}"",
   ""provider"": ""openai"",
   ""api_base"": ""{baseUrl}"",
   ""api_key"": ""{apiKey}""
-}}".TrimStart('-');
+}}";
                 File.WriteAllText(configPath, configContent, Encoding.UTF8);
 
                 Environment.SetEnvironmentVariable("OPENCODE_API_KEY", apiKey, EnvironmentVariableTarget.User);
